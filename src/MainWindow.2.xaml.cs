@@ -409,7 +409,7 @@ namespace Annotation
                     if (updated)
                     {
                         StampActiveFile();
-                        SerializeRegionList(data.Item1, RegionList, LabelList, active.JsonPath);
+                        SerializeRegionList(ActiveFile.Current.Header, RegionList, LabelList, active.JsonPath);
                     }
                     SkipRegionChanged = false;
                     statusBox.Text = $"Loaded{(updated ? " and Updated" : "")}:  {ActiveFile.Current.Name}";
@@ -422,9 +422,6 @@ namespace Annotation
                     RegionList.Clear();
                     SkipRegionChanged = false;
                     active.Status = AnnotationStatus.NotAnnotated;
-                    // On a corrupt file the method returns before RegionsChangedCore, so the
-                    // selector enabled states are left as they were for the previous image.
-                    return;
                 }
             }
             // This recomputes the status with alterDesiredEnabled set to true, which also
@@ -525,7 +522,7 @@ namespace Annotation
         /// When alterDesiredEnabled is true, this method also writes to the desired objects:
         /// IsEnabled on regions and ValueIndex on labels. Only callers on the UI thread pass true.
         /// </summary>
-        private static AnnotationStatus VerifyAnnotationStatus(AnnotatedFile.Metadata metadata, IEnumerable<ROI> regions,
+        internal static AnnotationStatus VerifyAnnotationStatus(AnnotatedFile.Metadata metadata, IEnumerable<ROI> regions,
                                                                IEnumerable<DesiredRegion> desiredR, 
                                                                IEnumerable<Label> labels, IEnumerable<DesiredLabel> desiredL,
                                                                bool alterDesiredEnabled)
@@ -729,7 +726,7 @@ namespace Annotation
             ActiveFile.Current.Header = write;
         }
 
-        private static void SerializeRegionList(AnnotatedFile.Metadata metadata, IEnumerable<ROI> regions, IEnumerable<Label> labels, string jsonPath)
+        internal static void SerializeRegionList(AnnotatedFile.Metadata metadata, IEnumerable<ROI> regions, IEnumerable<Label> labels, string jsonPath)
         {
             // Regions are written before labels inside one "data" array next to "metadata";
             // DeserializeRegionList expects exactly this shape.
@@ -749,7 +746,7 @@ namespace Annotation
                     );
             }
         }
-        private static Tuple<AnnotatedFile.Metadata, List<ROI>, List<Label>> DeserializeRegionList(IEnumerable<DesiredRegion> desiredR, IEnumerable<DesiredLabel> desiredL, string jsonPath)
+        internal static Tuple<AnnotatedFile.Metadata, List<ROI>, List<Label>> DeserializeRegionList(IEnumerable<DesiredRegion> desiredR, IEnumerable<DesiredLabel> desiredL, string jsonPath)
         {
             // Colors need to be updated if/when the contract is deserialized
             Dictionary<string, Color> attributeMapping = new Dictionary<string, Color>();
@@ -898,6 +895,8 @@ namespace Annotation
         {
             // Delete the point in the ROI at the index stored
             ModManager.RemoveControlPoint(RegionList);
+            // Deleting a point changes the region in place, with no collection change to save it.
+            RegionsChangedCallback(sender, null);
         }
 
         private void RemoveROI_Click(object sender, RoutedEventArgs e)
@@ -923,6 +922,7 @@ namespace Annotation
             // The index maps directly into DesiredRegions because the ListBox is bound to that
             // collection.
             DesiredRegion selected = DesiredRegions[desiredRoiSelector.SelectedIndex];
+            AddManager.IsEnabled = true;
             AddManager.Mode = selected.Type;
             AddManager.CurrentColor = selected.Color;
             AddManager.CurrentName = selected.Name;
@@ -992,8 +992,8 @@ namespace Annotation
             if (changed)
             {
                 // Save the new metadata immedietly
-                RegionsChangedCore();
                 StampActiveFile(header);
+                RegionsChangedCore();
                 SerializeRegionList(ActiveFile.Current.Header, RegionList, LabelList, ActiveFile.Current.JsonPath);
                 statusBox.Text = $"Saved:  {ActiveFile.Current.Name}, {DateTime.Now.ToString("HH:mm:ss")}";
             }
@@ -1020,9 +1020,11 @@ namespace Annotation
                     {
                         case MouseButton.Left:
                             UpdateLabel(dl, 1, false);
+                            RegionsChangedCallback(sender, null);
                             return;
                         case MouseButton.Right:
                             UpdateLabel(dl, -1, false);
+                            RegionsChangedCallback(sender, null);
                             return;
                     }
 

@@ -358,8 +358,9 @@ namespace Annotation.Controls
 				else
 				{
 					ROI roi = RegionList[ROIIndex];
+					DesiredRegion desired = DesiredRegions?.FirstOrDefault(d => d.Name == roi.Name);
 
-					palette = GetPalette(DesiredRegions[0].Color);
+					palette = GetPalette(desired is not null ? desired.Color : Colors.LightGray);
 				}
 				
 				// At least two points are needed for a segment. A null DragLines makes this test

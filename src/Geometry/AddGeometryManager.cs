@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using Annotation.Operations;
 using Annotation.Labelling;
 
 namespace Annotation.Geometry
@@ -66,11 +65,15 @@ namespace Annotation.Geometry
         }
 
         /// <summary>
-        /// A click does nothing while the region set for CurrentName is hidden. The user could not
-        /// see a shape added there.
+        /// A click does nothing while adding is disabled, or while the region set for CurrentName
+        /// is hidden. The user could not see a shape added there.
         /// </summary>
         public void LeftUp(Point p, IEnumerable<DesiredRegion> regions)
         {
+            if (!IsEnabled)
+            {
+                return;
+            }
             foreach (DesiredRegion dr in regions)
             {
                 if (dr.Hidden && dr.Name == CurrentName)
@@ -168,15 +171,19 @@ namespace Annotation.Geometry
                         InteractionChanged?.Invoke(true);
                         return;
                     }
-                    // Only the first vertex closes a polygon, and one close to it on the second
-                    // click closes it with a single point. Clicks near any other vertex add
+                    // Only the first vertex closes a polygon. Clicks near any other vertex add
                     // points.
                     if (((Vector)PolyPoints[0]- (Vector)p).LengthSquared < 8.0 * 8.0 * Scale)
                     {
-                        ROI polyRoi = new PolygonROI(PolyPoints, CurrentName);
-                        ROIAdded?.Invoke(polyRoi);
-                        IsDragging = false;
-                        InteractionChanged?.Invoke(false);
+                        // With only one point a near click is ignored, so a polygon always has at
+                        // least two points.
+                        if (PolyPoints.Count != 1)
+                        {
+                            ROI polyRoi = new PolygonROI(PolyPoints, CurrentName);
+                            ROIAdded?.Invoke(polyRoi);
+                            IsDragging = false;
+                            InteractionChanged?.Invoke(false);
+                        }
                     }
                     else
                     {

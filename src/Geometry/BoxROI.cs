@@ -1,4 +1,3 @@
-using Annotation.Interaction;
 using System;
 using System.Collections.Generic;
 using System.Linq;

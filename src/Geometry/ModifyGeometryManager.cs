@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Annotation.Operations;
 using Annotation.Labelling;
 
 namespace Annotation.Geometry

@@ -49,4 +49,11 @@ namespace Annotation.Labelling
 		/// </summary>
 		NotAnnotated
 	}
+
+	/// <summary>
+	/// Reads and writes a <see cref="LabelStatus"/> by its name.
+	/// </summary>
+	class LabelStatusJsonConverter : StringEnumConverter
+	{
+	}
 }

@@ -538,8 +538,8 @@ namespace Annotation.Labelling
 
         /// <summary>
         /// Minimum and Maximum are read through DesiredRegionMinMaxJsonConverter. Their JSON
-        /// default is 1, so a value of 1 is left out when written, but the property itself starts
-        /// at 0 when the JSON does not set it.
+        /// default is 1, so a value of 1 is left out when written and skipped when read; the
+        /// property itself starts at 1, so a bound the JSON does not set is 1.
         /// </summary>
         [DataMember]
         [JsonProperty(DefaultValueHandling = DefaultValueHandling.Ignore)]
@@ -558,7 +558,7 @@ namespace Annotation.Labelling
         }
 
         public static readonly DependencyProperty MinimumProperty
-            = DependencyProperty.Register("Minimum", typeof(int?), typeof(DesiredRegion), new PropertyMetadata(0));
+            = DependencyProperty.Register("Minimum", typeof(int?), typeof(DesiredRegion), new PropertyMetadata(1));
 
 
         [DataMember]
@@ -578,7 +578,7 @@ namespace Annotation.Labelling
         }
 
         public static readonly DependencyProperty MaximumProperty
-            = DependencyProperty.Register("Maximum", typeof(int?), typeof(DesiredRegion), new PropertyMetadata(0));
+            = DependencyProperty.Register("Maximum", typeof(int?), typeof(DesiredRegion), new PropertyMetadata(1));
 
         [DataMember]
         public Color Color
@@ -738,6 +738,39 @@ namespace Annotation.Labelling
                 return jsonObject.ToObject<DesiredRegion>(); // Just create an object and let the DataMember attributes do it.
             }
 
+        }
+
+        public override bool CanWrite { get { return false; } }
+
+        public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+        {
+            throw new NotSupportedException();
+        }
+    }
+
+    /// <summary>
+    /// Reads a region count bound: a JSON integer gives that count, and null or "*" give null,
+    /// which means no bound. It reads only and never writes.
+    /// </summary>
+    internal class DesiredRegionMinMaxJsonConverter : JsonConverter
+    {
+        public override bool CanConvert(Type objectType)
+        {
+            return objectType == typeof(int?);
+        }
+
+        public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+        {
+            switch (reader.TokenType)
+            {
+                case JsonToken.Integer:
+                    return Convert.ToInt32(reader.Value);
+                case JsonToken.Null:
+                    return null;
+                case JsonToken.String when (string)reader.Value == "*":
+                    return null;
+            }
+            throw new InvalidDataException("A region bound must be a whole number, null or \"*\".");
         }
 
         public override bool CanWrite { get { return false; } }
