@@ -1064,6 +1064,11 @@ namespace Annotation
                 l.Value = desiredL.ValueList[desiredL.ValueIndex];
                 return;
             }
+            if (clear)
+            {
+                // A label that is not present has nothing to clear.
+                return;
+            }
             // A label that is not yet present is created with the first value when stepping
             // forward, or the last value when stepping back.
             desiredL.ValueIndex = (offset > 0) ? 0 : desiredL.ValueList.Count - 1;
