@@ -227,7 +227,8 @@ namespace Annotation
                 }
             }
             // The worker drains the queue until it is empty, so it is only started when it is
-            // idle; files enqueued while it runs are picked up by its running loop.
+            // idle; files enqueued while it runs are picked up by its running loop, or by
+            // FileProcessCompleted once the loop has ended.
             if (restartProcessWorker && !fileProcessWorker.IsBusy)
             {
                 fileProcessWorker.RunWorkerAsync();
@@ -243,6 +244,12 @@ namespace Annotation
             // Complete, UserComplete and UserIgnore all count as done. For example, 3 done out of
             // 8 files is 37.5, which Math.Round rounds to even, giving 38%.
             completeStatusBox.Text = $"{internalComplete} ({(int)Math.Round(internalComplete * 100.0 / totalFiles)}%) Complete";
+            // A file queued after the loop ended, while the worker still counted as busy, is taken
+            // up by a new run. A run stopped by an error is not repeated.
+            if (e.Result is true && UnprocessedFiles.Count > 0)
+            {
+                fileProcessWorker.RunWorkerAsync();
+            }
         }
 
         private void FileProcessWork(object sender, DoWorkEventArgs e)
@@ -323,6 +330,11 @@ namespace Annotation
                                     current.Header = data.Item1;
                                 }));
                             }
+                            catch (Exception)
+                            {
+                                // Any other fault in the file leaves it, and its status, as they
+                                // are, and the loop goes on to the next file.
+                            }
                             // This paces the status updates at about 25 files per second.
                             System.Threading.Thread.Sleep(40); // Ensures the user can read the status bar if they skip rapidly
                         }
@@ -342,6 +354,8 @@ namespace Annotation
                         System.Threading.Thread.Sleep(40);
                     }
                 }
+                // The queue was found empty; FileProcessCompleted looks again for files queued since.
+                e.Result = true;
             }
             catch (Exception)
             {
@@ -352,6 +366,11 @@ namespace Annotation
         {
             // As the image must be refreshed immedietly, there is no need to delay this content, as it is registered on a non-low-priority thread
             AnnotatedFile active = ActiveFile.Current;
+            // With no file selected there is nothing to load.
+            if (active == null)
+            {
+                return;
+            }
             // The image is decoded on the UI thread at the time of selection.
             BitmapSource src = new BitmapImage(new Uri(active.Path));
             // Sometimes there can be an issue where the resolution is set to some weird default every 96 dpi is the WPF "correct" default)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Windows;
 using Annotation.Geometry;
@@ -62,6 +63,21 @@ namespace Annotation.Tests
                 Label label = Assert.Single(loaded.Item3);
                 Assert.Equal(("Quality", "Bad"), (label.Name, label.Value));
             });
+        }
+
+        /// <summary>
+        /// Choosing a file tells listeners that Current changed, which starts its loading.
+        /// </summary>
+        [Fact]
+        public void ChoosingAFileNotifiesCurrent()
+        {
+            ActiveFile active = new ActiveFile();
+            List<string> changed = new List<string>();
+            ((INotifyPropertyChanged)active).PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            active.Current = new AnnotatedFile { Path = "image1.png" };
+
+            Assert.Equal(new[] { "Current" }, changed);
         }
 
         /// <summary>

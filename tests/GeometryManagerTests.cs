@@ -142,7 +142,8 @@ namespace Annotation.Tests
         }
 
         /// <summary>
-        /// A polygon keeps at least three vertices; a quad's hovered vertex can be removed.
+        /// A polygon keeps at least three vertices; a quad's hovered vertex can be removed. Removing
+        /// a vertex or a region clears the selection, so the next press edits nothing.
         /// </summary>
         [Fact]
         public void PolygonVertexRemovalKeepsThreeVertices()
@@ -159,6 +160,12 @@ namespace Annotation.Tests
 
             manager.RemoveControlPoint(quad);
             Assert.Equal(new[] { new Point(0, 0), new Point(60, 60), new Point(0, 60) }, quad[0].Points);
+            Assert.Equal((-1, -1), (manager.ROIIndex, manager.ControlPointIndex));
+
+            manager.Move(new Point(59, 59), quad, desired);
+            quad.RemoveAt(manager.ROIIndex);
+            manager.SignalRemoveROI();
+            Assert.Equal((-1, -1), (manager.ROIIndex, manager.ControlPointIndex));
         }
     }
 }

@@ -85,6 +85,9 @@ namespace Annotation.Controls
 		/// <param name="mainWindow">The window holding the regions.</param>
 		public ScreenAdorner(UIElement adornedElement, ZoomScrollViewer viewer, MainWindow mainWindow) : base(adornedElement)
 		{
+			// The palette cache comes first, since a zoom other than 1 makes the zoom binding below
+			// rescale it at once.
+			colors = new Dictionary<Color, ROIColorPalette>();
 			// The bindings must be in place before RegionList is read below. The window's list
 			// must be non-null at that point or the subscription throws. Only the list present now
 			// raises CollectionChanged redraws.
@@ -101,7 +104,6 @@ namespace Annotation.Controls
 			// -1 means nothing is selected, so no point is highlighted.
 			ROIIndex = -1;
 			ControlPointIndex = -1;
-			colors = new Dictionary<Color, ROIColorPalette>();
 		}
 
 		private void CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)

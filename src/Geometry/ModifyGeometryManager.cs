@@ -395,8 +395,10 @@ namespace Annotation.Geometry
         {
             if (ROIIndex != -1 && ControlPointIndex != -1)
             {
-                // Clears the selection before the ROI is removed, so stale indices are not used
+                // Clears the selection once the ROI is removed, so stale indices are not used
                 // afterwards.
+                ROIIndex = -1;
+                ControlPointIndex = -1;
                 ControlPointChanged?.Invoke(-1, -1);
             }
         }
@@ -412,12 +414,16 @@ namespace Annotation.Geometry
                     // because the indices have shifted.
                     currentROI.DeletePoint(ControlPointIndex);
 
+                    ROIIndex = -1;
+                    ControlPointIndex = -1;
                     ControlPointChanged?.Invoke(-1, -1);
                 }
                 else if (currentROI is PolyLineROI)
                 {
                     currentROI.DeletePoint(ControlPointIndex);
 
+                    ROIIndex = -1;
+                    ControlPointIndex = -1;
                     ControlPointChanged?.Invoke(-1, -1);
                 }
             }

@@ -84,6 +84,7 @@ namespace Annotation.Geometry
         {
             Points.Add(a);
             CreateGeometry();
+            CalculateCentre();
         }
 
         /// <summary>

@@ -92,6 +92,7 @@ namespace Annotation.Geometry
         {
             Points.Add(a);
             CreateGeometry();
+            CalculateCentre();
         }
 
         public override void DeletePoint(int index)

@@ -78,7 +78,7 @@ namespace Annotation.Labelling
      * 
      */
 
-    class ActiveFile
+    class ActiveFile : INotifyPropertyChanged
     {
         private AnnotatedFile currentFile;
 
@@ -91,7 +91,7 @@ namespace Annotation.Labelling
             set
             {
                 this.currentFile = value;
-                this.NotifyPropertyChanged("CurrentFile");
+                this.NotifyPropertyChanged("Current");
             }
         }
 
