@@ -37,7 +37,7 @@ namespace Annotation.Labelling
 	/// <summary>
 	/// The status of a label.
 	/// </summary>
-	[JsonConverter(typeof(LabelStatusJsonConverter))]
+	[JsonConverter(typeof(StringEnumConverter))]
 	enum LabelStatus
 	{
 		/// <summary>
@@ -48,12 +48,5 @@ namespace Annotation.Labelling
 		/// The label has not been annotated.
 		/// </summary>
 		NotAnnotated
-	}
-
-	/// <summary>
-	/// Reads and writes a <see cref="LabelStatus"/> by its name.
-	/// </summary>
-	class LabelStatusJsonConverter : StringEnumConverter
-	{
 	}
 }
