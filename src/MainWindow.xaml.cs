@@ -138,7 +138,7 @@ namespace Annotation
                 Application.Current.Shutdown(0);
                 return;
             }
-            workingDirectoryStatusBox.Text = CurrentDirectory.ToString();
+            workingDirectoryStatusBox.Text = CurrentDirectory;
             // Read the contract
             using (var sr = new StreamReader(DirectoryJson))
             {
@@ -183,7 +183,7 @@ namespace Annotation
         #region error-handling
         private void Dispatcher_UnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
-            MessageBox.Show(e.Exception.StackTrace, e.Exception        .Message);
+            MessageBox.Show(e.Exception.StackTrace, e.Exception.Message);
             if (e.Exception.InnerException != null)
             {
                 MessageBox.Show(e.Exception.InnerException.StackTrace, "INNER Exception:" + e.Exception.InnerException.Message);
@@ -323,11 +323,10 @@ namespace Annotation
                                 // An unparsable annotation file is deleted rather than kept, and
                                 // the image is reported as NotAnnotated.
                                 File.Delete(jsonPath);
-                                var data = new Tuple<AnnotatedFile.Metadata, List<ROI>>(new AnnotatedFile.Metadata(), null);
                                 newStatus = AnnotationStatus.NotAnnotated;
                                 this.Dispatcher.BeginInvoke(new Action(() => {
                                     current.Status = newStatus;
-                                    current.Header = data.Item1;
+                                    current.Header = new AnnotatedFile.Metadata();
                                 }));
                             }
                             catch (Exception)
@@ -340,11 +339,10 @@ namespace Annotation
                         }
                         else
                         {
-                            var data = new Tuple<AnnotatedFile.Metadata, List<ROI>>(new AnnotatedFile.Metadata(), null);
                             newStatus = AnnotationStatus.NotAnnotated;
                             this.Dispatcher.BeginInvoke(new Action(() => {
                                 current.Status = newStatus;
-                                current.Header = data.Item1;
+                                current.Header = new AnnotatedFile.Metadata();
                             }));
                             System.Threading.Thread.Sleep(40);
                         }
@@ -476,11 +474,10 @@ namespace Annotation
         private void FileLoaded(object sender, ProgressChangedEventArgs e)
         {
             string fullpath = e.UserState as string;
-            AnnotatedFile temp = new AnnotatedFile
+            FileList.Add(new AnnotatedFile
             {
                 Path = fullpath
-            };
-            FileList.Add(temp);
+            });
         }
 
         private void FileLoadCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -1029,11 +1026,9 @@ namespace Annotation
             DependencyObject o = e.OriginalSource as DependencyObject;
             // ContainerFromElement returns null for clicks outside any item, so such clicks are
             // ignored.
-            var temp = ItemsControl.ContainerFromElement(desiredLabelSelector, o);
-            if(temp is ListBoxItem lbi)
+            if(ItemsControl.ContainerFromElement(desiredLabelSelector, o) is ListBoxItem lbi)
             {
-                var item = lbi.DataContext;
-                if(item is DesiredLabel dl)
+                if(lbi.DataContext is DesiredLabel dl)
                 {
                     switch (e.ChangedButton)
                     {

@@ -96,7 +96,7 @@ namespace Annotation.Geometry
                         InteractionChanged?.Invoke(true);
                         return;
                     }
-                    Vector diff = (Vector)StartPoint - (Vector)p;
+                    Vector diff = StartPoint - p;
                     // The ends must be at least 3 units apart (squared length 9). A shorter second
                     // click ends the drag without adding a line.
                     if (diff.LengthSquared >= 9.0)
@@ -120,7 +120,7 @@ namespace Annotation.Geometry
                             InteractionChanged?.Invoke(true);
                             return;
                         }
-                        Vector size = (Vector)StartPoint - (Vector)p;
+                        Vector size = StartPoint - p;
                         // Both sides must be over 3 units. A box 10 wide and 2 tall is dropped, so
                         // degenerate boxes are never added.
                         if (Math.Abs(size.X) > 3.0 && Math.Abs(size.Y) > 3.0)
@@ -146,7 +146,7 @@ namespace Annotation.Geometry
                     }
                     // A click near any vertex already placed ends the open path. The radius
                     // squared is 64 times Scale, so Scale 4 gives a radius of 16 units.
-                    if (PolyPoints.Min(comp => (((Vector)comp) - ((Vector)p)).LengthSquared) < 8.0 * 8.0 * Scale)
+                    if (PolyPoints.Min(comp => (comp - p).LengthSquared) < 8.0 * 8.0 * Scale)
                     {
                         // With only one point a near click is ignored, so a path always has at
                         // least two points.
@@ -173,7 +173,7 @@ namespace Annotation.Geometry
                     }
                     // Only the first vertex closes a polygon. Clicks near any other vertex add
                     // points.
-                    if (((Vector)PolyPoints[0]- (Vector)p).LengthSquared < 8.0 * 8.0 * Scale)
+                    if ((PolyPoints[0] - p).LengthSquared < 8.0 * 8.0 * Scale)
                     {
                         // With only one point a near click is ignored, so a polygon always has at
                         // least two points.
@@ -256,9 +256,9 @@ namespace Annotation.Geometry
         private double PointLineDistance(Point v, Point w, Point p)
         {
             // Return minimum distance between line segment vw and point p
-            double l2 = ((Vector)v - (Vector)w).LengthSquared;  // i.e. |w-v|^2 -  avoid a sqrt
+            double l2 = (v - w).LengthSquared;  // i.e. |w-v|^2 -  avoid a sqrt
             // Guards against dividing by zero when the segment has zero length.
-            if (l2 == 0.0) return ((Vector)v - (Vector)p).Length;   // v == w case
+            if (l2 == 0.0) return (v - p).Length;   // v == w case
             // Consider the line extending the segment, parameterized as v + t (w - v).
             // We find projection of point p onto the line. 
             // It falls where t = [(p-v) . (w-v)] / |w-v|^2
@@ -267,8 +267,8 @@ namespace Annotation.Geometry
             Vector p2 = w - v;
             double dotprod = p1.X * p2.X + p1.Y * p2.Y;
             double t = Math.Max(0.0, Math.Min(1.0, dotprod / l2));
-            Point projection = (Point)((Vector)v + t * ((Vector)w - (Vector)v));  // Projection falls on the segment
-            return ((Vector)p - (Vector)projection).Length;
+            Point projection = v + t * (w - v);  // Projection falls on the segment
+            return (p - projection).Length;
         }
     }
 }

@@ -49,20 +49,18 @@ namespace Annotation.Geometry
         {
             get
             {
-                List<Point> projection;
                 // With exactly two points stored, corners come back clockwise in screen space:
                 // top-left, top-right, bottom-right, bottom-left. The returned list is new on each
                 // read, so adding to it does not change the box.
                 if (base.Points.Count == 2)
                 {
-                    projection = new List<Point>
+                    return new List<Point>
                     {
                         base.Points[0],
                         new Point(base.Points[1].X, base.Points[0].Y),
                         base.Points[1],
                         new Point(base.Points[0].X, base.Points[1].Y)
                     };
-                    return projection;
                 }
                 else
                 {

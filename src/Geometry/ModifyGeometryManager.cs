@@ -460,7 +460,7 @@ namespace Annotation.Geometry
 
                 for (int controlIndex = 0; controlIndex < roi.Points.Count; controlIndex++)
                 {
-                    Vector change = (Vector)p - (Vector)roi.Points[controlIndex];
+                    Vector change = p - roi.Points[controlIndex];
                     double mag = change.LengthSquared;
                     // Strictly nearer only, so on a tie the earliest ROI and vertex win.
                     if (mag < minDistSquared && dist > mag)
@@ -473,7 +473,7 @@ namespace Annotation.Geometry
                 var cenPointNull = roi.GetCentre();
                 if (cenPointNull.HasValue)
                 {
-                    Vector cenChange = (Vector)p - (Vector)cenPointNull.Value;
+                    Vector cenChange = p - cenPointNull.Value;
                     double cenMag = cenChange.LengthSquared;
                     if (cenMag < minDistSquared && dist > cenMag)
                     {
