@@ -145,8 +145,8 @@ namespace Annotation
                 // The contract is a single JSON array holding both region and label definitions;
                 // ContractJsonConverter decides the type of each element. Any element that is
                 // neither type is dropped without notice.
-                List<object> temp = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd(), new ContractJsonConverter());
-                foreach (object obj in temp)
+                List<object> entries = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd(), new ContractJsonConverter());
+                foreach (object obj in entries)
                 {
                     if (obj is DesiredRegion)
                     {
@@ -272,8 +272,8 @@ namespace Annotation
                     List<DesiredLabel> desiredLabelList = new List<DesiredLabel>();
                     using (var sr = new StreamReader(directoryJson))
                     {
-                        List<object> temp = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd(), new ContractJsonConverter());
-                        foreach (object obj in temp)
+                        List<object> entries = JsonConvert.DeserializeObject<List<object>>(sr.ReadToEnd(), new ContractJsonConverter());
+                        foreach (object obj in entries)
                         {
                             if (obj is DesiredRegion)
                             {
@@ -788,11 +788,11 @@ namespace Annotation
             using (StreamReader r = new StreamReader(jsonPath))
             {
                 string json = r.ReadToEnd();
-                JObject opt = JObject.Parse(json);
+                JObject root = JObject.Parse(json);
                 // Both "metadata" and "data" keys must be present; a missing key gives a null
                 // token rather than a JsonReaderException.
-                metadata = JsonConvert.DeserializeObject<AnnotatedFile.Metadata>(opt["metadata"].ToString());
-                List<object> objs = JsonConvert.DeserializeObject<List<object>>(opt["data"].ToString(), new ROIJSonConverter(attributeMapping));
+                metadata = JsonConvert.DeserializeObject<AnnotatedFile.Metadata>(root["metadata"].ToString());
+                List<object> objs = JsonConvert.DeserializeObject<List<object>>(root["data"].ToString(), new ROIJSonConverter(attributeMapping));
                 foreach (object obj in objs)
                 {
                     if (obj is ROI)

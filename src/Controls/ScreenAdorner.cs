@@ -265,10 +265,10 @@ namespace Annotation.Controls
 		/// </summary>
 		protected override void OnRender(DrawingContext drawingContext)
 		{
-			// Converts screen pixels to image units. At zoom 3, the 6-pixel deterScale radius
+			// Converts screen pixels to image units. At zoom 3, the 6-pixel marker radius
 			// becomes 2 image units.
 			double unitScale = 1 / CurrentZoom;
-			double deterScale = 6;
+			double markerRadius = 6;
 
 			//Draw already created regions
 			if (RegionList is not null)
@@ -314,14 +314,14 @@ namespace Annotation.Controls
 
 								if (r == ROIIndex && c1 == ControlPointIndex)
 								{
-									drawingContext.DrawEllipse(palette.HighlightedControlPointFill, palette.HighlightedControlPointStroke, point, deterScale * unitScale, deterScale * unitScale);
+									drawingContext.DrawEllipse(palette.HighlightedControlPointFill, palette.HighlightedControlPointStroke, point, markerRadius * unitScale, markerRadius * unitScale);
 									// A 1-pixel ring marks the exact point inside the larger
 									// marker.
 									drawingContext.DrawEllipse(null, palette.HighlightedControlPointStroke, point, 1 * unitScale, 1 * unitScale);
 								}
 								else
 								{
-									drawingContext.DrawEllipse(palette.ControlPointFill, palette.ControlPointStroke, point, deterScale * unitScale, deterScale * unitScale);
+									drawingContext.DrawEllipse(palette.ControlPointFill, palette.ControlPointStroke, point, markerRadius * unitScale, markerRadius * unitScale);
 									drawingContext.DrawEllipse(null, palette.ControlPointStroke, point, 1 * unitScale, 1 * unitScale);
 								}
 							}
@@ -335,12 +335,12 @@ namespace Annotation.Controls
 								// the last control point, that is, equal to Points.Count.
 								if (ROIIndex == r && ControlPointIndex == roi.Points.Count)
 								{
-									drawingContext.DrawEllipse(palette.HighlightedCentrePointFill, palette.HighlightedCentreStroke, (Point)centre, deterScale * unitScale, deterScale * unitScale);
+									drawingContext.DrawEllipse(palette.HighlightedCentrePointFill, palette.HighlightedCentreStroke, (Point)centre, markerRadius * unitScale, markerRadius * unitScale);
 									drawingContext.DrawEllipse(null, palette.HighlightedCentreStroke, (Point)centre, 1 * unitScale, 1 * unitScale);
 								}
 								else
 								{
-									drawingContext.DrawEllipse(palette.CentrePointFill, palette.CentreStroke, (Point)centre, deterScale * unitScale, deterScale * unitScale);
+									drawingContext.DrawEllipse(palette.CentrePointFill, palette.CentreStroke, (Point)centre, markerRadius * unitScale, markerRadius * unitScale);
 									drawingContext.DrawEllipse(null, palette.CentreStroke, (Point)centre, 1 * unitScale, 1 * unitScale);
 								}
 							}
@@ -375,7 +375,7 @@ namespace Annotation.Controls
 
 				// Skips the (-1, -1) value left by InteractionChanged(false).
 				if (DragControlPoint != new Point(-1, -1))
-					drawingContext.DrawEllipse(palette.ControlPointFill, palette.ControlPointStroke, DragControlPoint, deterScale * unitScale, deterScale * unitScale);
+					drawingContext.DrawEllipse(palette.ControlPointFill, palette.ControlPointStroke, DragControlPoint, markerRadius * unitScale, markerRadius * unitScale);
 			}
 
 		}
