@@ -397,9 +397,7 @@ namespace Annotation.Geometry
             {
                 // Clears the selection once the ROI is removed, so stale indices are not used
                 // afterwards.
-                ROIIndex = -1;
-                ControlPointIndex = -1;
-                ControlPointChanged?.Invoke(-1, -1);
+                ClearSelection();
             }
         }
 
@@ -414,17 +412,13 @@ namespace Annotation.Geometry
                     // because the indices have shifted.
                     currentROI.DeletePoint(ControlPointIndex);
 
-                    ROIIndex = -1;
-                    ControlPointIndex = -1;
-                    ControlPointChanged?.Invoke(-1, -1);
+                    ClearSelection();
                 }
                 else if (currentROI is PolyLineROI)
                 {
                     currentROI.DeletePoint(ControlPointIndex);
 
-                    ROIIndex = -1;
-                    ControlPointIndex = -1;
-                    ControlPointChanged?.Invoke(-1, -1);
+                    ClearSelection();
                 }
             }
         }
@@ -498,10 +492,18 @@ namespace Annotation.Geometry
             }
             else if (ROIIndex != -1)
             {
-                ROIIndex = -1;
-                ControlPointIndex = -1;
-                ControlPointChanged?.Invoke(-1, -1);
+                ClearSelection();
             }
+        }
+
+        /// <summary>
+        /// Selects no ROI and no handle, and tells listeners so.
+        /// </summary>
+        private void ClearSelection()
+        {
+            ROIIndex = -1;
+            ControlPointIndex = -1;
+            ControlPointChanged?.Invoke(-1, -1);
         }
     }
 }
